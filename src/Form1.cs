@@ -39,6 +39,11 @@ namespace DecMake
 				// 最初の位置と、cid:までの文字数は分かっている
 				// ダブルクォートで終わる位置を探す
 				int iEndCID = this.textBox1.Text.IndexOf("\"", i + 1);
+				// ダブルクォートで終わっていなければ検索を終える
+				if (iEndCID < 0)
+				{
+					break;
+				}
 				// CIDを取得する
 				string sCID = this.textBox1.Text.Substring(i + 5, iEndCID - i - 5);
 

@@ -72,6 +72,15 @@ namespace DecMake.Tests
 		}
 
 		[Fact]
+		public void UnclosedCidIsNotAskedFor()
+		{
+			var seen = Click("<img src=\"cid:one>", (Path.Combine(dir, "t"), true));
+
+			Assert.Equal(2, seen.Count);
+			Assert.EndsWith("<img src=\"cid:one>\r\n----1000--", File.ReadAllText(Path.Combine(dir, "t.whm")));
+		}
+
+		[Fact]
 		public void CancellingAnImageStopsBeforeSaving()
 		{
 			var seen = Click("<img src=\"cid:one\"><img src=\"cid:two\">", (Path.Combine(dir, "x.gif"), false), (null, true));
